@@ -151,7 +151,7 @@ internal sealed class ConnectionBar : ToolStrip
             {
                 // Cancel is disabled along with Apply, and Escape goes through it, so the only way
                 // to close during a check is the window close, which FormClosing refuses.
-                checking = true; address.Enabled = apply.Enabled = cancel.Enabled = false;
+                checking = true; menu.Enabled = address.Enabled = apply.Enabled = cancel.Enabled = false;
                 hint.ForeColor = Mint; hint.Text = "正在检测服务…";
                 try
                 {
@@ -165,7 +165,7 @@ internal sealed class ConnectionBar : ToolStrip
                 }
                 catch (Exception ex) when (ex is ArgumentException || ex is InvalidOperationException)
                 { hint.ForeColor = Color.FromArgb(255, 196, 177); hint.Text = ex.Message; }
-                finally { checking = false; address.Enabled = apply.Enabled = cancel.Enabled = true; }
+                finally { checking = false; menu.Enabled = address.Enabled = apply.Enabled = cancel.Enabled = true; }
             };
             // Blocking the close keeps the using block from disposing the controls that the
             // pending await later writes to.

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -43,6 +44,28 @@ internal static class Harness
     /// <summary>Pumps the window messages, which the program's continuations run on, until done.</summary>
     internal static void Until(Func<bool> done) { var end = DateTime.UtcNow.AddSeconds(20); while (!done()) { if (DateTime.UtcNow > end) throw new TimeoutException(); Application.DoEvents(); Thread.Sleep(10); } }
     internal static void Await(Task task) { Until(() => task.IsCompleted); task.GetAwaiter().GetResult(); }
+
+    /// <summary>
+    /// Chooses a dialog item of the bar's menu (1 局域网加速…, 2 自动选线…), enters the address and
+    /// applies it. Returns the message that the dialog then shows, or null when it closed.
+    /// </summary>
+    internal static string Dialog(ConnectionBar bar, int item, string address)
+    {
+        string message = null; var applied = false;
+        using (var user = new System.Windows.Forms.Timer { Interval = 20 })
+        {
+            user.Tick += delegate
+            {
+                var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Modal); if (dialog == null) return;
+                var apply = (Button)dialog.AcceptButton; var controls = Descendants(dialog).ToList();
+                if (!applied) { controls.OfType<TextBox>().Single().Text = address; applied = true; apply.PerformClick(); }
+                else if (apply.Enabled && dialog.DialogResult == DialogResult.None) { message = controls.OfType<Label>().Last().Text; dialog.Close(); }
+            };
+            user.Start(); ((ToolStripDropDownButton)bar.Items[0]).DropDownItems[item].PerformClick();
+        }
+        return message;
+    }
+    private static IEnumerable<Control> Descendants(Control parent) { return parent.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(Descendants(child))); }
 
     internal static WebView2 Browser(string profile) { var view = new WebView2(); var environment = CoreWebView2Environment.CreateAsync(null, profile, null); Await(environment); Await(view.EnsureCoreWebView2Async(environment.Result)); return view; }
     internal static ListBox List(WebView2 view) { return view.Controls.OfType<ListBox>().Single(); }
