@@ -8,7 +8,7 @@ using Xunit;
 
 public class WorkshopWindowTests
 {
-    private sealed class Pointer : Control { internal void Click(Control target) { InvokeOnClick(target, EventArgs.Empty); } }
+    private sealed class Pointer : Control { internal void Press(Control target) { InvokeOnClick(target, EventArgs.Empty); } }
 
     [Fact]
     public void PreviewOpensTheCanvasWithPackagedFiles() => Harness.Desktop(() =>
@@ -43,9 +43,9 @@ public class WorkshopWindowTests
             window.Show();
             var browser = window.Controls.OfType<WebView2>().Single(); var list = Harness.List(browser);
             Harness.Loaded(browser, "链接 http://localhost:");
-            list.SelectedItem = list.Items.Cast<object>().Single(item => item.ToString().StartsWith("链接 http://localhost:")); new Pointer().Click(list);
+            list.SelectedItem = list.Items.Cast<object>().Single(item => item.ToString().StartsWith("链接 http://localhost:")); new Pointer().Press(list);
             Assert.StartsWith("200 " + site + "canvas ", Harness.Lines(browser)[0]);
-            list.SelectedItem = list.Items.Cast<object>().Single(item => item.ToString().Contains("window=new")); new Pointer().Click(list);
+            list.SelectedItem = list.Items.Cast<object>().Single(item => item.ToString().Contains("window=new")); new Pointer().Press(list);
             Harness.Loaded(browser, "200 " + site + "canvas?window=new ");
             Assert.Single(Application.OpenForms.Cast<Form>());
         }
