@@ -24,15 +24,14 @@ namespace Microsoft.Web.WebView2.Core
         private CoreWebView2Environment(string userDataFolder) { UserDataFolder = userDataFolder; }
         public string UserDataFolder { get; }
         public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder, string userDataFolder, object options) { return Task.FromResult(new CoreWebView2Environment(userDataFolder)); }
-        public CoreWebView2WebResourceResponse CreateWebResourceResponse(Stream content, int statusCode, string reasonPhrase, string headers) { return new CoreWebView2WebResourceResponse(content, statusCode, reasonPhrase, headers); }
+        public CoreWebView2WebResourceResponse CreateWebResourceResponse(Stream content, int statusCode, string reasonPhrase, string headers) { return new CoreWebView2WebResourceResponse(content, statusCode, headers); }
     }
 
     public sealed class CoreWebView2WebResourceResponse
     {
-        internal CoreWebView2WebResourceResponse(Stream content, int statusCode, string reasonPhrase, string headers) { Content = content; StatusCode = statusCode; ReasonPhrase = reasonPhrase; Headers = headers; }
+        internal CoreWebView2WebResourceResponse(Stream content, int statusCode, string headers) { Content = content; StatusCode = statusCode; Headers = headers; }
         public Stream Content { get; }
         public int StatusCode { get; }
-        public string ReasonPhrase { get; }
         internal string Headers { get; }
     }
 
@@ -158,7 +157,7 @@ namespace Microsoft.Web.WebView2.Core
                 {
                     var answer = await Network.GetAsync(uri);
                     var headers = answer.Headers.Concat(answer.Content.Headers).Select(header => header.Key + ": " + string.Join(", ", header.Value));
-                    response = new CoreWebView2WebResourceResponse(await answer.Content.ReadAsStreamAsync(), (int)answer.StatusCode, answer.ReasonPhrase, string.Join("\r\n", headers));
+                    response = new CoreWebView2WebResourceResponse(await answer.Content.ReadAsStreamAsync(), (int)answer.StatusCode, string.Join("\r\n", headers));
                 }
                 view.Add(response.StatusCode + " " + uri + "  " + response.Headers.Replace("\r\n", "; "));
                 if (response.Content == null) return "";
