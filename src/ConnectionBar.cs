@@ -83,8 +83,9 @@ internal sealed class ConnectionBar : ToolStrip
         lan.Click += (sender, args) => ShowLanDialog(false);
         automatic.Click += (sender, args) => ShowLanDialog(true);
         // Ticks are skipped while the menu is disabled, which covers the time before Attach and
-        // any manual switch in progress, so a preferred-route check never overlaps either one.
-        refresh.Tick += async (sender, args) => { if (menu.Enabled) await connection.CheckPreferred(); };
+        // any manual switch in progress. A tick whose check is still running disables the menu
+        // itself, so a preferred-route check never overlaps a manual switch.
+        refresh.Tick += async (sender, args) => { if (menu.Enabled) { Task check = connection.CheckPreferred(); menu.Enabled = check.IsCompleted; try { await check; } finally { menu.Enabled = true; } } };
     }
 
     internal async Task Attach(LanConnection route)

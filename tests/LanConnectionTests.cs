@@ -16,7 +16,12 @@ public class LanConnectionTests
     {
         var site = Harness.StartSite(); var profile = Harness.Folder(); var cache = Cache(Catalog, Harness.Static);
         var link = new LanConnection(site, profile);
-        using (var bar = Bar(link)) Assert.Null(Harness.Dialog(bar, 1, cache));
+        using (var bar = Bar(link))
+        {
+            var menu = bar.Items[0]; var disabled = false; menu.EnabledChanged += delegate { disabled |= !menu.Enabled; };
+            Assert.Null(Harness.Dialog(bar, 1, cache));
+            Assert.True(disabled);
+        }
         Assert.True(link.Enabled);
         Assert.Equal(Preference("lan", cache), Saved(profile));
         using (var restored = Bar(new LanConnection(site, profile))) Assert.Equal("连接 · 局域网加速", restored.Items[0].Text);
@@ -52,7 +57,7 @@ public class LanConnectionTests
         var site = Harness.StartSite(); var files = Harness.Folder(); var tiles = Path.Combine(files, "tiles.svg");
         File.Copy(Path.Combine(Harness.Static, "game", "tiles.svg"), tiles); File.Copy(Path.Combine(Harness.Static, "game", "probe.txt"), Path.Combine(files, "probe.txt"));
         var link = new LanConnection(site, Harness.Folder()); Harness.Await(link.SwitchToLan(Cache(Catalog, files)));
-        var browser = Harness.Browser(Harness.Folder()); link.Register(browser.CoreWebView2);
+        var browser = Harness.Browser(Harness.Folder()); link.Register(browser.CoreWebView2); var bar = Bar(link);
         browser.CoreWebView2.Navigate(site + "static/game/tiles.svg");
         Assert.Contains("X-GameWork-Source: lan-cache", Harness.Loaded(browser, "200 " + site + "static/game/tiles.svg "));
         File.WriteAllText(tiles, File.ReadAllText(tiles).Replace("#b2e5cf", "#b2e5ce"));
@@ -60,6 +65,11 @@ public class LanConnectionTests
         Assert.DoesNotContain("lan-cache", Harness.Loaded(browser, "200 " + site + "static/game/tiles.svg "));
         Assert.Equal("缓存资源校验失败", link.Diagnostic);
         Assert.False(link.Enabled);
+        // The bar's timer re-probes the paused route 15 s later, with the menu disabled meanwhile.
+        var menu = bar.Items[0]; var disabled = false; menu.EnabledChanged += delegate { disabled |= !menu.Enabled; };
+        Harness.Until(() => link.Enabled);
+        Assert.True(disabled);
+        bar.Dispose();
     });
 
     [Fact]
