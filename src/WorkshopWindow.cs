@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
@@ -112,17 +114,17 @@ internal sealed class EditorBundle
         catch (UnauthorizedAccessException) { return false; }
     }
 
-    private static string LocalName(IDictionary<System.Globalization.CultureInfo, string> names)
+    private static string LocalName(IDictionary<CultureInfo, string> names)
     {
         // English names win first, then the UI culture, then Simplified Chinese, then any name.
-        string value; var cultures = new[] { System.Globalization.CultureInfo.GetCultureInfo("en-US"), System.Globalization.CultureInfo.CurrentUICulture, System.Globalization.CultureInfo.GetCultureInfo("zh-CN") };
+        string value; var cultures = new[] { CultureInfo.GetCultureInfo("en-US"), CultureInfo.CurrentUICulture, CultureInfo.GetCultureInfo("zh-CN") };
         foreach (var culture in cultures) if (names.TryGetValue(culture, out value)) return value;
         return names.Values.FirstOrDefault() ?? "";
     }
 
     private string FontCatalog()
     {
-        var rows = new System.Text.StringBuilder(); string[] files;
+        var rows = new StringBuilder(); string[] files;
         try { files = Directory.GetFiles(fontDirectory); } catch (IOException) { return ""; } catch (UnauthorizedAccessException) { return ""; }
         foreach (var file in files)
         {
@@ -169,7 +171,7 @@ internal sealed class EditorBundle
             Stream stream = null; var type = "text/plain;charset=utf-8";
             // The catalog is rebuilt on every request, so fonts added to the folder show up
             // without a restart.
-            if (key == "catalog") stream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(FontCatalog()));
+            if (key == "catalog") stream = new MemoryStream(Encoding.UTF8.GetBytes(FontCatalog()));
             else { string file; if (fontFiles.TryGetValue(key, out file) && AvailableFont(file)) { try { stream = File.OpenRead(file); } catch (IOException) { } catch (UnauthorizedAccessException) { } type = key.EndsWith(".otf") ? "font/otf" : "font/ttf"; } }
             e.Response = web.Environment.CreateWebResourceResponse(stream, stream == null ? 404 : 200, stream == null ? "Not Found" : "OK", "Cache-Control: no-store\r\nContent-Type: " + type + "\r\nCross-Origin-Resource-Policy: same-origin");
         };
