@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
@@ -155,7 +156,7 @@ internal sealed class LanConnection {
       }
     }
   }
-  private static bool TryPrivateGateway(string address, out Uri gateway) { IPAddress ip; if (!Uri.TryCreate((address ?? "").Trim(), UriKind.Absolute, out gateway) || (gateway.Scheme != Uri.UriSchemeHttp && gateway.Scheme != Uri.UriSchemeHttps) || gateway.AbsolutePath != "/" || gateway.Query != "" || gateway.Fragment != "" || gateway.UserInfo != "" || !IPAddress.TryParse(gateway.Host, out ip) || ip.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork) return false; byte[] bytes = ip.GetAddressBytes(); return bytes[0] == 127 || bytes[0] == 10 || (bytes[0] == 192 && bytes[1] == 168) || (bytes[0] == 172 && bytes[1] >= 16 && bytes[1] <= 31); }
+  private static bool TryPrivateGateway(string address, out Uri gateway) { IPAddress ip; if (!Uri.TryCreate((address ?? "").Trim(), UriKind.Absolute, out gateway) || (gateway.Scheme != Uri.UriSchemeHttp && gateway.Scheme != Uri.UriSchemeHttps) || gateway.AbsolutePath != "/" || gateway.Query != "" || gateway.Fragment != "" || gateway.UserInfo != "" || !IPAddress.TryParse(gateway.Host, out ip) || ip.AddressFamily != AddressFamily.InterNetwork) return false; byte[] bytes = ip.GetAddressBytes(); return bytes[0] == 127 || bytes[0] == 10 || (bytes[0] == 192 && bytes[1] == 168) || (bytes[0] == 172 && bytes[1] >= 16 && bytes[1] <= 31); }
   /// <summary>
   /// A unique temp file plus Replace or Move means a failed write never leaves a partial preference
   /// file. The finally block removes a leftover temp.
@@ -166,7 +167,7 @@ internal sealed class LanConnection {
   /// a retry is allowed after 15 seconds.
   /// </summary>
   private void Pause(Uri gateway, string reason) { if (active != gateway) return; active = null; Diagnostic = reason; nextProbe = DateTime.UtcNow.AddSeconds(15); Notify(); }
-  private static string Explain(Exception error) { UnexpectedResponse status = error as UnexpectedResponse; if (status != null) return status.Status == HttpStatusCode.NotFound ? "地址可达，但缓存服务未就绪" : "缓存服务返回 HTTP " + (int)status.Status; for (Exception item = error; item != null; item = item.InnerException) { System.Net.Sockets.SocketException socket = item as System.Net.Sockets.SocketException; if (socket != null && socket.SocketErrorCode == System.Net.Sockets.SocketError.ConnectionRefused) return "地址可达，但缓存端口未监听"; WebException web = item as WebException; if (web != null && (web.Status == WebExceptionStatus.TrustFailure || web.Status == WebExceptionStatus.SecureChannelFailure)) return "局域网 HTTPS 证书校验未通过"; } if (error is InvalidDataException) return "缓存资源校验失败"; if (error is OperationCanceledException) return "局域网地址响应超时"; return "当前网络无法连接局域网缓存"; }
+  private static string Explain(Exception error) { UnexpectedResponse status = error as UnexpectedResponse; if (status != null) return status.Status == HttpStatusCode.NotFound ? "地址可达，但缓存服务未就绪" : "缓存服务返回 HTTP " + (int)status.Status; for (Exception item = error; item != null; item = item.InnerException) { SocketException socket = item as SocketException; if (socket != null && socket.SocketErrorCode == SocketError.ConnectionRefused) return "地址可达，但缓存端口未监听"; WebException web = item as WebException; if (web != null && (web.Status == WebExceptionStatus.TrustFailure || web.Status == WebExceptionStatus.SecureChannelFailure)) return "局域网 HTTPS 证书校验未通过"; } if (error is InvalidDataException) return "缓存资源校验失败"; if (error is OperationCanceledException) return "局域网地址响应超时"; return "当前网络无法连接局域网缓存"; }
   private void Notify() { if (Changed != null) Changed(); }
   private static bool IsConnectionError(Exception ex) { return ex is HttpRequestException || ex is OperationCanceledException || ex is IOException || ex is InvalidDataException || ex is ArgumentException || ex is InvalidOperationException; }
   /// <summary>
