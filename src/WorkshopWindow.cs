@@ -88,7 +88,7 @@ internal sealed class EditorBundle
     /// The random segment differs on every run. The catalog lines rely on this route starting with
     /// Root.
     /// </summary>
-    private readonly string fontRoute = "/static/photocraft/fonts/desktop-" + Guid.NewGuid().ToString("N") + "/";
+    private readonly string fontRoute = Root + "fonts/desktop-" + Guid.NewGuid().ToString("N") + "/";
     private readonly string fontDirectory = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Fonts");
 
     internal EditorBundle(Uri site)
