@@ -40,7 +40,7 @@ internal sealed class WorkshopWindow : Form
             var environment = await CoreWebView2Environment.CreateAsync(null, profile, null);
             await browser.EnsureCoreWebView2Async(environment);
             var web = browser.CoreWebView2; web.Settings.AreHostObjectsAllowed = false; web.Settings.IsWebMessageEnabled = false;
-            web.NavigationStarting += this.WebNavigationStarting;
+            web.NavigationStarting += WebNavigationStarting;
             web.NewWindowRequested += delegate(object sender, CoreWebView2NewWindowRequestedEventArgs args) {
                 args.Handled = true; Uri target;
                 // Popups never open a second window. Same-origin targets replace the current page,
