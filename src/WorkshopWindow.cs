@@ -175,11 +175,7 @@ internal sealed class EditorBundle
             else { string file; if (fontFiles.TryGetValue(key, out file) && AvailableFont(file)) { try { stream = File.OpenRead(file); } catch (IOException) { } catch (UnauthorizedAccessException) { } type = key.EndsWith(".otf") ? "font/otf" : "font/ttf"; } }
             e.Response = web.Environment.CreateWebResourceResponse(stream, stream == null ? 404 : 200, stream == null ? "Not Found" : "OK", "Cache-Control: no-store\r\nContent-Type: " + type + "\r\nCross-Origin-Resource-Policy: same-origin");
         };
-        string script;
         using (var reader = new StreamReader(assembly.GetManifestResourceStream("PS.fontCatalogScript")))
-        {
-            script = reader.ReadToEnd().Replace("__SITE__", origin.GetLeftPart(UriPartial.Authority)).Replace("__CATALOG__", fontRoute + "catalog");
-            await web.AddScriptToExecuteOnDocumentCreatedAsync(script);
-        }
+            await web.AddScriptToExecuteOnDocumentCreatedAsync(reader.ReadToEnd().Replace("__SITE__", origin.GetLeftPart(UriPartial.Authority)).Replace("__CATALOG__", fontRoute + "catalog"));
     }
 }
